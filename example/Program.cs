@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using TMPro;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Localization.Settings;
@@ -64,6 +65,17 @@ internal static class Program
                 int rgb = w.Length > 3 ? Convert.ToInt32(w[3].TrimStart('#'), 16) : 0xFFFFFF;
                 player.PlayerColor = new Color((rgb >> 16) / 255f, (rgb >> 8 & 255) / 255f, (rgb & 255) / 255f, 1f);
                 player.IsSpawned = true;
+                if (NetworkManager.Singleton is { IsServer: true } server)
+                {
+                    server.ConnectedClientsIds.Add(player.OwnerClientId);
+                }
+
+                return true;
+            case "host":
+                new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+                return true;
+            case "client":
+                new GameObject("NetworkManager").AddComponent<NetworkManager>().StartClient();
                 return true;
             case "text":
                 LocalizationSettings.StringDatabase.Table[w[1]] = string.Join(" ", w.Skip(2));

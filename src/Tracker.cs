@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
+using Il2CppInterop.Runtime;
+using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -8,10 +11,13 @@ namespace DamageMeter;
 
 /// <summary>
 /// The counting: Harmony patches on the game's run and damage call feed each player's damage by
-/// source. Counted on the host, or where no network is listening.
+/// source. Counted on the host, or where no network is listening; the host sends its numbers to
+/// the joined players, whose meters show them.
 /// </summary>
 internal static class Tracker
 {
+    private const string MessageName = "DamageMeter";
+
     internal static List<Row> Rows = new();
     internal static bool InRun;
     internal static float RunSeconds;
@@ -23,6 +29,10 @@ internal static class Tracker
 
     // The hits of the DPS window: when (in RunSeconds), by whom, how much.
     private static readonly List<(float At, ulong Id, double Amount)> recent = new();
+
+    // Held static, as Overlay's click listeners are: the handler must outlive its setup.
+    private static CustomMessagingManager.HandleNamedMessageDelegate receiveAct;
+    private static NetworkManager registeredWith;
 
     internal static bool Playing => InRun && !inShop;
 
@@ -42,6 +52,20 @@ internal static class Tracker
     internal static void HostTick()
     {
         Advance();
+        NetworkManager net = NetworkManager.Singleton;
+        if (Joined(net))
+        {
+            if (net != registeredWith)
+            {
+                registeredWith = net;
+                receiveAct ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
+                    (Action<ulong, FastBufferReader>)Receive);
+                net.CustomMessagingManager.RegisterNamedMessageHandler(MessageName, receiveAct);
+            }
+
+            return;
+        }
+
         float window = Plugin.DpsWindowSeconds.Value;
         recent.RemoveAll(h => h.At < RunSeconds - window);
         Rows.Sort((a, b) => b.Total.CompareTo(a.Total));
@@ -50,6 +74,56 @@ internal static class Tracker
             r.Dps = recent.Where(h => h.Id == r.Id).Sum(h => h.Amount) / window;
             r.Sources.Sort((a, b) => b.Value.CompareTo(a.Value));
         }
+
+        if (net != null && net.IsListening && ClientCount(net) > 1)
+        {
+            Send(net);
+        }
+    }
+
+    // Each row: id, total, DPS, then its sources (key, damage).
+    private static void Send(NetworkManager net)
+    {
+        using var writer = new FastBufferWriter(1024, Allocator.Temp, 65536);
+        writer.WriteValueSafe(Rows.Count);
+        foreach (Row r in Rows)
+        {
+            writer.WriteValueSafe(r.Id);
+            writer.WriteValueSafe(r.Total);
+            writer.WriteValueSafe(r.Dps);
+            writer.WriteValueSafe(r.Sources.Count);
+            foreach (KeyValuePair<int, double> s in r.Sources)
+            {
+                writer.WriteValueSafe(s.Key);
+                writer.WriteValueSafe(s.Value);
+            }
+        }
+
+        net.CustomMessagingManager.SendNamedMessageToAll(MessageName, writer);
+    }
+
+    private static void Receive(ulong sender, FastBufferReader reader)
+    {
+        var rows = new List<Row>();
+        reader.ReadValueSafe(out int count);
+        for (int i = 0; i < count; i++)
+        {
+            var row = new Row();
+            reader.ReadValueSafe(out row.Id);
+            reader.ReadValueSafe(out row.Total);
+            reader.ReadValueSafe(out row.Dps);
+            reader.ReadValueSafe(out int sources);
+            for (int j = 0; j < sources; j++)
+            {
+                reader.ReadValueSafe(out int key);
+                reader.ReadValueSafe(out double damage);
+                row.Sources.Add(new KeyValuePair<int, double>(key, damage));
+            }
+
+            rows.Add(row);
+        }
+
+        Rows = rows;
     }
 
     // RunSeconds counts game time while playing: Time.time stops in a pause, and the shop is left out.
