@@ -444,9 +444,10 @@ public class Overlay : MonoBehaviour
         int display = Mathf.Clamp(Plugin.MaxSpellsPerPlayer.Value, 1, 20);
         foreach (Row r in rows)
         {
+            string playerName = Trim(PlayerName(r.Id), 16);
             string playerHex = ColorUtility.ToHtmlStringRGB(Brighten(PlayerColor(r.Id, r.Color)));
             sb.Append('\n');
-            sb.Append("<color=#").Append(playerHex).Append('>').Append(Trim(PlayerName(r.Id), 16)).Append("</color>");
+            sb.Append("<color=#").Append(playerHex).Append('>').Append(playerName).Append("</color>");
             sb.Append("<pos=50%>").Append(Short(r.Dps));
             sb.Append("<pos=70%>").Append(Short(r.Total));
             sb.Append("<pos=89%>").Append(sum > 0 ? Math.Round(100.0 * r.Total / sum).ToString(System.Globalization.CultureInfo.InvariantCulture) : "0");

@@ -67,6 +67,16 @@ public class MeterTests
     public void Meter_ListsPlayersHighestFirstWithDpsTotalAndShare()
     {
         Assert.Contains("No damage yet.", World.Text);
+        World.Join(3, "Cleo", new Color(0.25f, 1f, 0.25f, 1f));
+        Combat.DealDamage(3, 100f, DamageSource.Other, default);
+        string before = World.Text;
+        while (World.Text == before)
+        {
+            EngineLoop.Frame();
+        }
+
+        Assert.Contains("<color=#40FF40>Cleo</color>", World.Text);
+        Tracker.Reset();
         Combat.DealDamage(0, 1000f, DamageSource.Other, default);
         Combat.DealDamage(1, 2000f, DamageSource.Other, default);
         Combat.DealDamage(5, 500f, DamageSource.Other, default);

@@ -72,7 +72,7 @@ public sealed class World
         EngineLoop.Run(seconds);
     }
 
-    private static void Join(ulong id, string name, Color color)
+    public static void Join(ulong id, string name, Color color)
     {
         GameplayPlayerIdentity player = new GameObject(name).AddComponent<GameplayPlayerIdentity>();
         player.OwnerClientId = id;
