@@ -82,12 +82,11 @@ public class MeterTests
         Combat.DealDamage(5, 500f, DamageSource.Other, default);
         World.Refresh(2.4f);
 
-        string text = World.Text;
-        Assert.StartsWith("<b>DAMAGE</b><size=80%><color=#B8B0D0>  0:03</color></size>", text);
-        int bob = text.IndexOf("<color=#4040FF>Bob</color><pos=50%>200<pos=70%>2.0k<pos=89%>57");
-        int alice = text.IndexOf("<color=#E04040>Alice</color><pos=50%>100<pos=70%>1.0k<pos=89%>29");
-        int unknown = text.IndexOf(">Player 6</color><pos=50%>50<pos=70%>500<pos=89%>14");
-        Assert.True(bob >= 0 && alice > bob && unknown > alice, text);
+        Assert.StartsWith("<b>DAMAGE</b><size=80%><color=#B8B0D0>  0:03</color></size>", World.Text);
+        World.AssertInOrder(
+            "<color=#4040FF>Bob</color><pos=50%>200<pos=70%>2.0k<pos=89%>57",
+            "<color=#E04040>Alice</color><pos=50%>100<pos=70%>1.0k<pos=89%>29",
+            ">Player 6</color><pos=50%>50<pos=70%>500<pos=89%>14");
     }
 
     [Fact]
@@ -102,12 +101,11 @@ public class MeterTests
         Combat.DealDamage(0, 40f, DamageSource.Explosion, default);
         World.Refresh();
 
-        string text = World.Text;
-        int fire = text.IndexOf("   Fire Ball</color><pos=70%>400<pos=89%>40");
-        int missile = text.IndexOf("   Magic Missile</color><pos=70%>300<pos=89%>30");
-        int smg = text.IndexOf("   SMG</color><pos=70%>200<pos=89%>20");
-        int other = text.IndexOf("   other<pos=70%>100</color>");
-        Assert.True(fire > 0 && missile > fire && smg > missile && other > smg, text);
+        World.AssertInOrder(
+            "   Fire Ball</color><pos=70%>400<pos=89%>40",
+            "   Magic Missile</color><pos=70%>300<pos=89%>30",
+            "   SMG</color><pos=70%>200<pos=89%>20",
+            "   other<pos=70%>100</color>");
 
         EngineLoop.Press(Key.F4);
         World.Refresh();

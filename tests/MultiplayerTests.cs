@@ -41,12 +41,11 @@ public sealed class MultiplayerTests : IDisposable
         Combat.DealDamage(1, 5000f, DamageSource.Other, default);
         World.Refresh();
 
-        string text = World.Text;
-        int alice = text.IndexOf(">Alice</color><pos=50%>120<pos=70%>1.2k<pos=89%>60");
-        int fire = text.IndexOf("   Fireball</color><pos=70%>1.2k<pos=89%>100");
-        int bob = text.IndexOf(">Bob</color><pos=50%>80<pos=70%>800<pos=89%>40");
-        int explosions = text.IndexOf("   Explosions</color><pos=70%>800<pos=89%>100");
-        Assert.True(alice > 0 && fire > alice && bob > fire && explosions > bob, text);
+        World.AssertInOrder(
+            ">Alice</color><pos=50%>120<pos=70%>1.2k<pos=89%>60",
+            "   Fireball</color><pos=70%>1.2k<pos=89%>100",
+            ">Bob</color><pos=50%>80<pos=70%>800<pos=89%>40",
+            "   Explosions</color><pos=70%>800<pos=89%>100");
     }
 
     [Fact]

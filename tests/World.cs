@@ -67,6 +67,18 @@ public sealed class World
         Refresh();
     }
 
+    // Each part stands in the meter's text, after the one before it.
+    public static void AssertInOrder(params string[] parts)
+    {
+        string text = Text;
+        int at = -1;
+        foreach (string part in parts)
+        {
+            at = text.IndexOf(part, at + 1, StringComparison.Ordinal);
+            Assert.True(at >= 0, $"\"{part}\" not in order in:\n{text}");
+        }
+    }
+
     public static void Refresh(float seconds = 0.5f)
     {
         EngineLoop.Run(seconds);
