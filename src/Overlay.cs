@@ -190,7 +190,7 @@ public class Overlay : MonoBehaviour
     {
         try
         {
-            if (pauseMenu == null || pauseMenu.WasCollected || pauseMenu == null)
+            if (pauseMenu == null || pauseMenu.WasCollected)
             {
                 if (Time.unscaledTime < nextPauseLookup)
                 {
@@ -247,7 +247,7 @@ public class Overlay : MonoBehaviour
 
     private bool Build()
     {
-        if (panel != null && !panel.WasCollected && panel != null)
+        if (panel != null && !panel.WasCollected)
         {
             return true;
         }
@@ -286,8 +286,6 @@ public class Overlay : MonoBehaviour
         scaler.matchWidthOrHeight = 0.5f;
         canvasGo.AddComponent<GraphicRaycaster>();
 
-        // Held statics: click listeners gave up once their trampolines were
-        // collected, and this only runs from one-time setup.
         if (hideAct == null)
         {
             hideAct = DelegateSupport.ConvertDelegate<UnityAction>(
@@ -332,9 +330,9 @@ public class Overlay : MonoBehaviour
         spellsLabel = MakeButton(panel.transform, font, "Spells: on",
             new Vector2(-40f, -4f), new Vector2(92f, 20f), spellsAct,
             new Color(0.3f, 0.22f, 0.5f, 0.9f));
-        MakeButton(panel.transform, font, "Hide",
+        MakeButton(panel.transform, font, "X",
             new Vector2(-6f, -4f), new Vector2(30f, 20f), hideAct,
-            new Color(0.5f, 0.2f, 0.25f, 0.9f)).text = "X";
+            new Color(0.5f, 0.2f, 0.25f, 0.9f));
 
         tab = new GameObject("Tab");
         RectTransform tabRt = tab.AddComponent<RectTransform>();
@@ -398,7 +396,7 @@ public class Overlay : MonoBehaviour
         };
         panelRt.anchorMin = panelRt.anchorMax = panelRt.pivot = a;
         float x = a.x < 0.5f ? Plugin.OffsetX.Value : -Plugin.OffsetX.Value;
-        float y = a.y > 0.5f ? -Plugin.OffsetY.Value : a.y < 0.5f ? Plugin.OffsetY.Value : Plugin.OffsetY.Value;
+        float y = a.y > 0.5f ? -Plugin.OffsetY.Value : Plugin.OffsetY.Value;
         panelRt.anchoredPosition = new Vector2(x, y);
         RectTransform tabRt = tab.GetComponent<RectTransform>();
         tabRt.localScale = panelRt.localScale;
@@ -441,7 +439,7 @@ public class Overlay : MonoBehaviour
         }
 
         bool detail = Plugin.Detailed.Value;
-        int display = Mathf.Clamp(Plugin.MaxSpellsPerPlayer.Value, 1, 20);
+        int maxSpells = Mathf.Clamp(Plugin.MaxSpellsPerPlayer.Value, 1, 20);
         foreach (Row r in rows)
         {
             string playerName = Trim(PlayerName(r.Id), 16);
@@ -457,7 +455,7 @@ public class Overlay : MonoBehaviour
                 double other = 0;
                 foreach (KeyValuePair<int, double> kv in r.Sources)
                 {
-                    if (shown >= display)
+                    if (shown >= maxSpells)
                     {
                         other += kv.Value;
                         continue;
