@@ -37,9 +37,9 @@ public class Plugin : BasePlugin
         Log = base.Log;
         Enabled = Config.Bind("General", "Enabled", true, "Count damage and show the meter.");
         DpsWindowSeconds = Config.Bind("General", "DpsWindowSeconds", 10,
-            new BepInEx.Configuration.ConfigDescription(
+            new ConfigDescription(
                 "DPS is the damage of the last this-many seconds (game time, so shops and pauses don't count).",
-                new BepInEx.Configuration.AcceptableValueRange<int>(1, 60)));
+                new AcceptableValueRange<int>(1, 60)));
 
         Visible = Config.Bind("Display", "Visible", true, "Show the meter (the toggle key flips this).");
         ShowTab = Config.Bind("Display", "ShowTabWhenHidden", true,
@@ -50,27 +50,27 @@ public class Plugin : BasePlugin
         KeepAfterRun = Config.Bind("Display", "KeepAfterRun", true,
             "Keep showing the last run's numbers after it ends, until the next run starts.");
         MaxSpellsPerPlayer = Config.Bind("Display", "MaxSpellsPerPlayer", 8,
-            new BepInEx.Configuration.ConfigDescription(
+            new ConfigDescription(
                 "Spell lines per player in the detailed view; the rest are summed as \"other\".",
-                new BepInEx.Configuration.AcceptableValueRange<int>(1, 20)));
+                new AcceptableValueRange<int>(1, 20)));
 
         Anchor = Config.Bind("Display", "Position", "Left",
-            new BepInEx.Configuration.ConfigDescription(
+            new ConfigDescription(
                 "Screen edge or corner for the meter.",
-                new BepInEx.Configuration.AcceptableValueList<string>(
+                new AcceptableValueList<string>(
                     "Left", "Right", "TopLeft", "TopRight", "BottomLeft", "BottomRight")));
         OffsetX = Config.Bind("Display", "OffsetX", 20f,
             "Distance from the left/right edge (at 1080p).");
         OffsetY = Config.Bind("Display", "OffsetY", 60f,
             "Distance from the top/bottom edge, or up from the middle for Left/Right (at 1080p).");
         Scale = Config.Bind("Display", "Scale", 1f,
-            new BepInEx.Configuration.ConfigDescription(
+            new ConfigDescription(
                 "Size of the meter.",
-                new BepInEx.Configuration.AcceptableValueRange<float>(0.5f, 2.5f)));
+                new AcceptableValueRange<float>(0.5f, 2.5f)));
         BackgroundOpacity = Config.Bind("Display", "BackgroundOpacity", 0.7f,
-            new BepInEx.Configuration.ConfigDescription(
+            new ConfigDescription(
                 "0 = no background.",
-                new BepInEx.Configuration.AcceptableValueRange<float>(0f, 1f)));
+                new AcceptableValueRange<float>(0f, 1f)));
 
         ToggleKey = Config.Bind("Keys", "ToggleKey", "F3", "Show or hide the meter (Unity Input System key name).");
         DetailKey = Config.Bind("Keys", "SpellsKey", "F4", "Switch the per-spell lines on or off.");
